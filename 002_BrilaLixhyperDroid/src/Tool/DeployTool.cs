@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using BrilaLix.hyperDroid.Common;
+using Interop = BrilaLix.hyperDroid.Common.Interop;
 using System.Windows.Forms;
 using BrilaLix.hyperDroid.DeployTool;
 using System.Threading;
