@@ -571,7 +571,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 Logger.Info("Installing VirtualXmlConfig");
                 if(!InstallVirtualBoxConfig())
                 {
-                    return -11;
+                    return -22;
                 }
 
                 Logger.Info("Installing VMConfig");
@@ -784,22 +784,23 @@ namespace BrilaLix.hyperDroid.DeployTool
             });
         }
         /// <summary>
-        /// Removes every "-s" and reports whether one was present. The new array is sized Length -
-        /// 1, so more than one "-s" would overflow it with IndexOutOfRange.
+        /// Removes every "-s" and reports whether one was present.
         /// </summary>
         private static string[] CheckIfSilentMode(string[] args, out bool isSilent)
         {
             isSilent = false;
+            int flagCount = 0;
             for (int i = 0; i < args.Length; i++)
             {
                 if (String.Compare("-s", args[i], true) == 0 )
                 {
                     isSilent = true;
+                    flagCount++;
                 }
             }
             if (isSilent)
             {
-                string[] modifiedArgs = new string[args.Length - 1];
+                string[] modifiedArgs = new string[args.Length - flagCount];
                 for (int i = 0, j = 0; i < args.Length; i++)
                 {
                     if (String.Compare("-s", args[i], true) != 0)
@@ -814,23 +815,24 @@ namespace BrilaLix.hyperDroid.DeployTool
         }
         
         /// <summary>
-        /// This works like CheckIfSilentMode but for "-r". The same Length - 1 sizing applies, so
-        /// duplicate flags overflow the array.
+        /// This works like CheckIfSilentMode but for "-r".
         /// </summary>
         private static string[] CheckIfRecoverMode(string[] args, out bool isRecoverMode)
         {
             Logger.Info("inside check of recover mode");
             isRecoverMode = false;
+            int flagCount = 0;
             for (int i = 0; i < args.Length; i++)
             {
                 if (String.Compare("-r", args[i], true) == 0)
                 {
                     isRecoverMode = true;
+                    flagCount++;
                 }
             }
             if (isRecoverMode)
             {
-                string[] modifiedArgs = new string[args.Length - 1];
+                string[] modifiedArgs = new string[args.Length - flagCount];
                 for (int i = 0, j = 0; i < args.Length; i++)
                 {
                     if (String.Compare("-r", args[i], true) != 0)
@@ -1147,8 +1149,6 @@ namespace BrilaLix.hyperDroid.DeployTool
                 int errorCode = InstallProduct(args);
                 // -11 counts as success here. InstallProduct returns -11 when port reservation
                 // fails, and by then the services are already installed.
-                // InstallServicesAndCreateResources also returns -11 when the VirtualBox config
-                // cannot be written, so that failure passes as success too.
                 if (errorCode == 0 || errorCode == -11)
                 {
                     // Run the post install script here as all prior requirements are done, its free and clear to proceed

@@ -73,12 +73,10 @@ namespace Simulator
         private string installDir = "";
         public string InstallDir
         {
-            // Unlike the other getters, this path is fixed to BrilaLix_nt2_dt and ignores
-            // deployName.
             get
             {
                 //HKEY_LOCAL_MACHINE\SOFTWARE\Brilalix_nt2_dt\InstallDir
-                object value = Read(RegistryHive.LocalMachine, "SOFTWARE\\BrilaLix_nt2_dt", "InstallDir");
+                object value = Read(RegistryHive.LocalMachine, "SOFTWARE\\" + deployName, "InstallDir");
                 if (value == null)
                     return installDir = "";
                 return installDir = value.ToString();
@@ -132,9 +130,9 @@ namespace Simulator
                     return gpsMode = 0;
                 return gpsMode = (int)value;
             }
-            // The setter discards the value.
             set
             {
+                Write(RegistryHive.LocalMachine, "SOFTWARE\\" + deployName + "\\Guests\\Android\\Config", "GpsMode", value);
             }
         }
 
@@ -256,7 +254,10 @@ namespace Simulator
         /// <param name="Title"></param>
         private void ShowErrorMessage(Exception e, string Title)
         {
-           
+            if (showError)
+            {
+                Console.WriteLine("Error: " + Title + ": " + e);
+            }
         }
 	}
 }
