@@ -141,10 +141,10 @@ namespace DeployTool.Tests
         [Fact]
         public void OemTagLookupAndCloudHostFromTheRegistryElseTheDefault()
         {
-            Assert.Contains("_nt2_dt", Strings.OEM);
-            Assert.DoesNotContain("_", Strings.OEM);
             using (new Machine())
             {
+                Assert.Contains("_nt2_dt", Strings.OEM);
+                Assert.DoesNotContain("_", Strings.OEM);
                 Assert.StartsWith("http://127.0.0.1:", ChannelsUrlAsFirstRead());
                 Registry.LocalMachine.DeleteSubKeyTree(Machine.ProductKey);
                 Assert.Equal("https://cloudsync.example", ChannelsUrlAsFirstRead());
