@@ -15,6 +15,7 @@ namespace BrilaLix.hyperDroid.Common
     {
         private static readonly object sLock = new object();
         private static readonly StringBuilder sPending = new StringBuilder();
+        private static readonly int sProcessId = Process.GetCurrentProcess().Id;
         private static FileStream sStream;
         private static string sTag = "";
 
@@ -54,7 +55,7 @@ namespace BrilaLix.hyperDroid.Common
             lock (sLock)
             {
                 string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}:{3} {4}: {5}{6}",
-                    DateTime.Now, sTag, Process.GetCurrentProcess().Id,
+                    DateTime.Now, sTag, sProcessId,
                     System.Threading.Thread.CurrentThread.ManagedThreadId, level, msg, Environment.NewLine);
                 if (sStream == null)
                 {
