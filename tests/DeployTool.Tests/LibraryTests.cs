@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using BrilaLix.hyperDroid.Common;
 using BrilaLix.hyperDroid.DeployTool;
 using BrilaLix.hyperDroid.Tool;
@@ -81,8 +83,10 @@ namespace DeployTool.Tests
                 }
                 Directory.CreateDirectory(Path.Combine(shipped, "Gadget"));
                 File.Copy(Path.Combine(Machine.Root, "stubs/package/ProgramData/UserData/Gadget/apps.json"), Path.Combine(shipped, "Gadget/apps.json"));
+                // User and system apps interleaved: every user app counts, wherever it stands.
                 File.WriteAllText(Path.Combine(old, "Gadget/apps.json"),
-                    "[{\"name\":\"OldBrowser\",\"img\":\"b.png\",\"package\":\"com.android.browser.old\",\"activity\":\".B\",\"system\":\"1\"}," +
+                    "[{\"name\":\"Chat\",\"img\":\"c.png\",\"package\":\"com.example.chat\",\"activity\":\".C\",\"system\":\"0\"}," +
+                    "{\"name\":\"OldBrowser\",\"img\":\"b.png\",\"package\":\"com.android.browser.old\",\"activity\":\".B\",\"system\":\"1\"}," +
                     "{\"name\":\"Settings\",\"img\":\"s.png\",\"package\":\"com.android.settings\",\"activity\":\".S\",\"system\":\"0\"}," +
                     "{\"name\":\"Game\",\"img\":\"g.png\",\"package\":\"com.example.game\",\"activity\":\".G\",\"system\":\"0\",\"version\":\"3\"}]");
 
@@ -90,12 +94,75 @@ namespace DeployTool.Tests
 
                 string merged = File.ReadAllText(Path.Combine(shipped, "Gadget/apps.json"));
                 Assert.Contains("\"package\":\"com.example.game\"", merged);
+                Assert.Contains("\"package\":\"com.example.chat\"", merged);
                 Assert.Contains("\"version\":\"3\"", merged);
                 Assert.Equal(1, merged.Split(new[] { "com.android.settings\"" }, StringSplitOptions.None).Length - 1);
                 Assert.DoesNotContain("com.android.browser.old", merged);
                 foreach (string dir in new[] { "AppSync", "Library", "SharedFolder", "InputMapper/UserFiles" })
                 {
                     Assert.Equal(dir, File.ReadAllText(Path.Combine(shipped, dir, "user.txt")));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The uninstaller backs the Android data up with its own CopyDir, the installer restores
+        /// it with DeployUtils.CopyDir and deletes the backup only when every file was copied.
+        /// </summary>
+        [Fact]
+        public void CopyDirCopiesEveryLevelAndKeepsTheSourceWhenACopyFails()
+        {
+            using (Machine m = new Machine())
+            {
+                string data = Path.Combine(m.Dir, "Data.sparsefs");
+                string backup = Path.Combine(m.Dir, "BST_Data.sparsefs_backup");
+                string restored = Path.Combine(m.Dir, "restored");
+                Directory.CreateDirectory(Path.Combine(data, "a/b"));
+                File.WriteAllText(Path.Combine(data, "a/b/deep.img"), "deep");
+                File.WriteAllText(Path.Combine(data, "user.img"), "user");
+
+                Assembly uninstaller = Assembly.LoadFrom(Path.Combine(Machine.Root, "out/package/ProgramFiles/HD-DeployTool_Uninstaller.exe"));
+                MethodInfo backupCopy = uninstaller.GetType("BrilaLix.hyperDroid.Tool.DeployTool").GetMethod("CopyDir", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.True((bool)backupCopy.Invoke(null, new object[] { data, backup, false }));
+                Assert.True(DeployUtils.CopyDir(backup, restored, true));
+                Assert.Equal("deep", File.ReadAllText(Path.Combine(restored, "a/b/deep.img")));
+                Assert.False(Directory.Exists(backup));
+
+                // A stale file that cannot be replaced, as a locked one on Windows.
+                string stale = Path.Combine(m.Dir, "stale");
+                Directory.CreateDirectory(stale);
+                File.WriteAllText(Path.Combine(stale, "user.img"), "stale");
+                Process.Start("chattr", "+i \"" + Path.Combine(stale, "user.img") + "\"").WaitForExit();
+                try
+                {
+                    Assert.False(DeployUtils.CopyDir(restored, stale, true));
+                    Assert.Equal("user", File.ReadAllText(Path.Combine(restored, "user.img")));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + Path.Combine(stale, "user.img") + "\"").WaitForExit();
+                }
+            }
+        }
+
+        [Fact]
+        public void HandleToolOutputLargerThanThePipeIsReadWithoutHanging()
+        {
+            using (Machine m = new Machine())
+            {
+                string handle = Path.Combine(m.Dir, "HD-Handle.exe");
+                File.WriteAllText(handle, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\000' x\n");
+                Process.Start("chmod", "+x \"" + handle + "\"").WaitForExit();
+                string cwd = Directory.GetCurrentDirectory();
+                // The installer runs it from its own folder.
+                Directory.SetCurrentDirectory(m.Dir);
+                try
+                {
+                    Assert.True(Task.Run(() => DeployUtils.LogProcessesWithHandle(m.Dir)).Wait(30000));
+                }
+                finally
+                {
+                    Directory.SetCurrentDirectory(cwd);
                 }
             }
         }

@@ -76,7 +76,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 try
                 {
                     Logger.Info("Previous Installation Found. Moving to temp and then will uninstall");
-                    var result = ExecuteHDFile(uninstallerFilePathLegacy, "-u -logfile:" + logFilePath);
+                    var result = ExecuteHDFile(uninstallerFilePathLegacy, "-u -logfile:\"" + logFilePath + "\"");
                     return result;
                 }
                 catch (Exception ex)
@@ -93,7 +93,7 @@ namespace BrilaLix.hyperDroid.DeployTool
 
             string breFolderPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "ProgramFiles");
             var uninstallerFilePath = System.IO.Path.Combine(breFolderPath, "HD-DeployTool_Uninstaller.exe");
-            var resultCode2 = ExecuteHDFile(uninstallerFilePath, "-u -logfile:" + logFilePath);
+            var resultCode2 = ExecuteHDFile(uninstallerFilePath, "-u -logfile:\"" + logFilePath + "\"");
 
             return resultCode2;
         }
@@ -142,7 +142,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 sourcePath = System.IO.Path.Combine(tempPath, installerFileName);
                 targetPath = System.IO.Path.Combine(oldFolderPath, installerFileName);
                 System.IO.File.Copy(targetPath, sourcePath, true);
-                var result = ExecuteHDFile(sourcePath, "-u -logfile:" + logFilePath);
+                var result = ExecuteHDFile(sourcePath, "-u -logfile:\"" + logFilePath + "\"");
                 Logger.Info("Previous Uninstallation result Code " + result.ToString());
                 return result;
             }
@@ -321,7 +321,7 @@ namespace BrilaLix.hyperDroid.DeployTool
             {
                 flags += " -s";
             }
-            flags = flags + " -logfile:" + logFilePath;
+            flags = flags + " -logfile:\"" + logFilePath + "\"";
 
             string exeName =
                 System.Reflection.Assembly.GetEntryAssembly().Location;
@@ -346,8 +346,8 @@ namespace BrilaLix.hyperDroid.DeployTool
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
-            process.WaitForExit();
             var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
             Logger.Info("the handle exe output for {0} is {1}", args, output);
         }
 
@@ -446,7 +446,10 @@ namespace BrilaLix.hyperDroid.DeployTool
             finally
             {
                 Logger.Info("finally executing code to delete {0}", tempDest);
-                DeleteDirectory(tempDest);
+                if (Directory.Exists(tempDest))
+                {
+                    DeleteDirectory(tempDest);
+                }
             }
         }
 
@@ -605,10 +608,10 @@ namespace BrilaLix.hyperDroid.DeployTool
             }
             Directory.CreateDirectory(dstDir);
 
-            var dirs = Directory.GetDirectories(srcDir);
+            var dirs = Directory.GetDirectories(srcDir, "*", SearchOption.AllDirectories);
             foreach (var dir in dirs)
             {
-                var destdir = dstDir + "\\" + GetDir(dir);
+                var destdir = dstDir + dir.Substring(srcDir.Length);
                 Directory.CreateDirectory(destdir);
                 var fList = Directory.GetFiles(dir);
                 foreach (var f in fList)
@@ -644,7 +647,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                     success = false;
                 }
             }
-            if (deleteAfterCopy)
+            if (deleteAfterCopy && success)
             {
                 Logger.Info("Deleting folder: " + srcDir);
                 try
@@ -658,11 +661,6 @@ namespace BrilaLix.hyperDroid.DeployTool
                 }
             }
             return success;
-        }
-        private static string GetDir(string path)
-        {
-            var d = new DirectoryInfo(path);
-            return d.Name;
         }
         public static string GetFolderPath(int CSIDL)
         {
@@ -684,7 +682,6 @@ namespace BrilaLix.hyperDroid.DeployTool
                 if (!File.Exists(backupSourcePath))
                 {
                     Logger.Info("File does not exist: " + backupSourcePath);
-                    return false;
                 }
                 else if (File.Exists(backupTargetPath))
                 {
@@ -988,6 +985,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                     {
                         var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\BrilaLix");
                         var instDir = (string)key.GetValue("InstallDir");
+                        key.Close();
 
                         result = CreateShortcut(allUserLibPath, System.IO.Path.Combine(instDir,
                             libShortcutPath), "", folderIconPath, "", 0);
@@ -1015,7 +1013,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 DirectoryInfo DI = new DirectoryInfo(folder);
                 DirectorySecurity DS = DI.GetAccessControl();
                 DS.AddAccessRule(new FileSystemAccessRule(everyOne,
-                FileSystemRights.FullControl, InheritanceFlags.ContainerInherit |
+                FileSystemRights.Modify, InheritanceFlags.ContainerInherit |
                 InheritanceFlags.ObjectInherit, PropagationFlags.None,
                 AccessControlType.Allow));
                 DI.SetAccessControl(DS);
@@ -1141,7 +1139,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 CanonicalizeDacl(regSecurity);
 
                 regSecurity.AddAccessRule(new RegistryAccessRule(everyOne,
-                RegistryRights.FullControl, InheritanceFlags.ContainerInherit |
+                RegistryRights.ReadKey, InheritanceFlags.ContainerInherit |
                 InheritanceFlags.ObjectInherit, PropagationFlags.None,
                 AccessControlType.Allow));
                 BstReg.SetAccessControl(regSecurity);
@@ -1236,7 +1234,7 @@ namespace BrilaLix.hyperDroid.DeployTool
             {
                 apps[size] = json[size];
             }
-            for (int count = json2.Length - NumOfAppsInBackup; count < json2.Length; count++)
+            for (int count = 0; count < json2.Length; count++)
             {
                 var found = false;
                 for (int x = 0; x < json.Length; ++x)
@@ -1247,7 +1245,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                         break;
                     }
                 }
-                if (!found)
+                if (!found && json2[count].system == "0")
                 {
                     apps[size++] = json2[count];
                 }

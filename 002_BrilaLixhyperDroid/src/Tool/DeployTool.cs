@@ -230,20 +230,19 @@ namespace BrilaLix.hyperDroid.Tool
 				SendUninstallStartedStats();
 			}
 
-			// Update Reg with GUID
-			sUserGuid = GetUserGuid();
-			Logger.Info("The guid is {0}", sUserGuid);
-
-			Utils.BackUpGuid(sUserGuid);
-
-			// The old registry layout is detected only after the GUID has been read, so
-			// GetUserGuid uses the current sRegBasePath, not the legacy one set by
-			// ReNameVariablesForOldReg.
+			// The old registry layout is detected before the GUID is read, so GetUserGuid reads
+			// the legacy key set by ReNameVariablesForOldReg when that layout is in use.
 			if (IsUpgradeFromOldRegStructure())
 			{
 				Logger.Info("Calling Renaming Function for Old Reg");
 				ReNameVariablesForOldReg();
 			}
+
+			// Update Reg with GUID
+			sUserGuid = GetUserGuid();
+			Logger.Info("The guid is {0}", sUserGuid);
+
+			Utils.BackUpGuid(sUserGuid);
 
 			// The "-f" check is case-insensitive and only looks at the first argument.
 			if (args.Length > 0 && string.Compare(args[0], "-f", true) == 0)
@@ -344,10 +343,12 @@ namespace BrilaLix.hyperDroid.Tool
 
 		private static string GetUserGuid()
 		{
-			var reg = Registry.LocalMachine.OpenSubKey(sRegBasePath);
-			if (reg != null)
+			using (var reg = Registry.LocalMachine.OpenSubKey(sRegBasePath))
 			{
-				return (string)reg.GetValue("USER_GUID", "");
+				if (reg != null)
+				{
+					return (string)reg.GetValue("USER_GUID", "");
+				}
 			}
 			return "";
 		}
@@ -532,6 +533,7 @@ namespace BrilaLix.hyperDroid.Tool
 				sBrilaLixProgramData = (String)regKey.GetValue("DataDir");
 
 				Logger.Info(String.Format("filedir = {0}, datadir = {1}", sBrilaLixProgramFiles, sBrilaLixProgramData));
+				regKey.Close();
 				return true;
 			} catch (Exception e)
 			{
@@ -597,7 +599,7 @@ namespace BrilaLix.hyperDroid.Tool
 				{
 					// The service is stopped before copying so that the sparse images are not in
 					// use while they are being copied.
-					StopServiceInternal(Strings.AndroidServiceName);
+					StopServiceInternal(sGuestServiceName);
 				} catch (Exception e2)
 				{
 					Logger.Error(e2.ToString());
@@ -699,13 +701,12 @@ namespace BrilaLix.hyperDroid.Tool
 			}
 
 			Directory.CreateDirectory(dstDir);
-			var dirs = Directory.GetDirectories(srcDir);
+			var dirs = Directory.GetDirectories(srcDir, "*", SearchOption.AllDirectories);
 
-			// Only one level of subdirectories is copied; directories nested deeper than that are
-			// skipped.
+			// Every level of subdirectories is copied, each to the same relative place.
 			foreach (string dir in dirs)
 			{
-				var newDir = dstDir + "\\" + GetDir(dir);
+				var newDir = dstDir + dir.Substring(srcDir.Length);
 				Directory.CreateDirectory(newDir);
 				var files = Directory.GetFiles(dir);
 				foreach (string file in files)
@@ -756,12 +757,6 @@ namespace BrilaLix.hyperDroid.Tool
 				}
 				return ret;
 			}
-		}
-
-		private static String GetDir(String path)
-		{
-			var info = new DirectoryInfo(path);
-			return info.Name;
 		}
 
 		private static void PreserveGadgetUserData()
