@@ -2002,9 +2002,9 @@ namespace BrilaLix.hyperDroid.DeployTool
 
                     string trimandlowercasepath = androidPath.TrimEnd('\\');
 
-                    // This is an ordinal, case-sensitive comparison, so a path that differs only
-                    // in case is treated as a different folder and gets moved or copied.
-                    if (String.Compare(trimandlowercasepath, sBrilaLixProgramFiles.TrimEnd('\\')) != 0)
+                    // The comparison ignores case, so a path that differs only in case is the
+                    // staging folder itself and is neither deleted nor moved.
+                    if (String.Compare(trimandlowercasepath, sBrilaLixProgramFiles.TrimEnd('\\'), true) != 0)
                     {
                         // If the root is same, just MOVE IT!
                         if (String.Compare(Directory.GetDirectoryRoot(androidPath), Directory.GetDirectoryRoot(sBrilaLixProgramFiles), true) == 0)
@@ -2044,7 +2044,7 @@ namespace BrilaLix.hyperDroid.DeployTool
 
                     string trimandlowercasepath1 = dataPath.TrimEnd('\\');
 
-                    if (String.Compare(trimandlowercasepath1, sBrilaLixProgramData.TrimEnd('\\')) != 0)
+                    if (String.Compare(trimandlowercasepath1, sBrilaLixProgramData.TrimEnd('\\'), true) != 0)
                     {
                         // If the root is same, just MOVE IT!
                         if (String.Compare(Directory.GetDirectoryRoot(dataPath), Directory.GetDirectoryRoot(sBrilaLixProgramData), true) == 0)
