@@ -48,8 +48,9 @@ namespace DeployTool.Tests
                 ui.Start();
                 Assert.True(shown.WaitOne(30000));
 
+                // Started from another folder, it still finds the uninstaller under its own.
                 string output;
-                m.Run(Path.Combine(game, "UninstallAppPlayer.exe"), "", game, out output);
+                m.Run(Path.Combine(game, "UninstallAppPlayer.exe"), "", m.Dir, out output);
 
                 Assert.True(ui.Join(10000));
                 Assert.True(closed);

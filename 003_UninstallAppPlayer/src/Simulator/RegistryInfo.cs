@@ -198,6 +198,7 @@ namespace Simulator
             RegistryKey localKey = RegistryKey.OpenBaseKey(baseRegistry, view);
             // A missing key yields null, which each property getter maps to its own default.
             RegistryKey currentSubKey = localKey.OpenSubKey(subKeyPath);
+            localKey.Close();
             if (currentSubKey == null)
                 return null;
             try
@@ -211,6 +212,10 @@ namespace Simulator
             {
                 this.ShowErrorMessage(e, "Reading registry " + keyName.ToUpper());
                 return null;
+            }
+            finally
+            {
+                currentSubKey.Close();
             }
         }
 
@@ -231,6 +236,7 @@ namespace Simulator
             // CreateSubKey opens the key for writing, or creates it if absent; writing under
             // LocalMachine needs administrator rights.
             RegistryKey currentSubKey = localKey.CreateSubKey(subKeyPath);
+            localKey.Close();
             if (currentSubKey == null)
                 return false;
             try
@@ -244,6 +250,10 @@ namespace Simulator
             {
                 this.ShowErrorMessage(e, "Writing registry " + keyName.ToUpper());
                 return false;
+            }
+            finally
+            {
+                currentSubKey.Close();
             }
         }
 

@@ -44,8 +44,8 @@ namespace UninstallAppPlayer
 		/// <param name="b">是否阻塞进程</param>
 		public Process RunCmd(string cmdFullName, string cmdParam, Block b)
 		{
-			// Runs cmdFullName with optional arguments and optionally waits for it to exit. Start
-			// failures are swallowed, so the returned process may never have started.
+			// Runs cmdFullName with optional arguments and optionally waits for it to exit. A start
+			// failure is printed, and the returned process then never started.
 			Process process = new Process();
 			process.StartInfo.FileName = cmdFullName;
 			process.StartInfo.UseShellExecute = false;
@@ -61,8 +61,9 @@ namespace UninstallAppPlayer
                 process.Start();
 
             }
-            catch
+            catch (Exception e)
             {
+                System.Console.WriteLine("Error: Starting " + cmdFullName + ": " + e.Message);
             }
 			if (b == Block.PROCESS_BLOCK)
 			{
@@ -128,10 +129,10 @@ namespace UninstallAppPlayer
                 System.Console.WriteLine("Error: The Installed AppPlayer Version does NOT match the UnInstaller version!!!");
             }
 
-            // With the "BS" base passed in by Main, this becomes the relative path
-            // BS\ProgramFiles\HD-DeployTool_Uninstaller.exe, resolved against the current working
-            // directory.
-            string deployPath = this.deployToolBasePath + "\\ProgramFiles" + "\\HD-DeployTool_Uninstaller.exe";
+            // With the "BS" base passed in by Main, this becomes BS\ProgramFiles\HD-DeployTool_Uninstaller.exe
+            // under this program's own folder, whatever the current working directory.
+            string deployPath = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+                this.deployToolBasePath + "\\ProgramFiles" + "\\HD-DeployTool_Uninstaller.exe");
             Process p;
             if (isSilent == Mode.SILENT)   //静默卸载
             {
