@@ -72,7 +72,7 @@ namespace BrilaLix.hyperDroid.DeployTool
         // This will hold a mapping from oem to List of window properties
         public static Dictionary<string, string[]> sOemWindowMapper;
 
-        private static string mGenericRegFileContent =
+        private static string sGenericRegFileContent =
         @"Windows Registry Editor Version 5.00
 [HKEY_LOCAL_MACHINE\Software\BrilaLix_@@OEM@@]
 @=""""
@@ -310,11 +310,11 @@ namespace BrilaLix.hyperDroid.DeployTool
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath))
                 {
                     string prevVersion = (string)key.GetValue(Strings.VersionKeyName, "");
-                    Logger.Info("the version in the version.cs file is {0} and in registry is {1}", "0.10.41.5771", prevVersion);
+                    Logger.Info("the version in the version.cs file is {0} and in registry is {1}", Strings.BstVersion, prevVersion);
                     // The Version constructor throws on a malformed or empty registry value. The
                     // outer catch turns that into false.
                     Version prevVer = new Version(prevVersion);
-                    Version currVer = new Version("0.10.41.5771");
+                    Version currVer = new Version(Strings.BstVersion);
                     // Versions equal to this build count as an upgrade, so reinstalling the same
                     // version goes through the backup-and-upgrade path.
                     if (currVer < prevVer)
@@ -361,12 +361,12 @@ namespace BrilaLix.hyperDroid.DeployTool
 
                 string tmpdir = Environment.GetEnvironmentVariable("TEMP");
 
-                string data1 = Path.Combine(tmpdir, @"BST_Data.sparsefs_backup");
-                string sdcard1 = Path.Combine(tmpdir, @"BST_SDCard.sparsefs_backup");
+                string dataBackupDir = Path.Combine(tmpdir, @"BST_Data.sparsefs_backup");
+                string sdcardBackupDir = Path.Combine(tmpdir, @"BST_SDCard.sparsefs_backup");
 
                 // The data is reported as new unless both backup folders exist in TEMP. One folder
                 // alone still counts as new data.
-                if (Directory.Exists(data1) == false || Directory.Exists(sdcard1) == false)
+                if (Directory.Exists(dataBackupDir) == false || Directory.Exists(sdcardBackupDir) == false)
                 {
                     Logger.Info("No data backup");
                     userData.Add("is_new_data", "true");
@@ -489,9 +489,9 @@ namespace BrilaLix.hyperDroid.DeployTool
 
             CheckRpcSsStatus();
 
-            int iisErrorCode = InstallServicesAndCreateResources();
-            if (iisErrorCode != 0)
-                return iisErrorCode;
+            int servicesErrorCode = InstallServicesAndCreateResources();
+            if (servicesErrorCode != 0)
+                return servicesErrorCode;
             // Register ports now
             Logger.Info("Registering ports");
             if (!Utils.ReserveHTTPPorts())
@@ -860,16 +860,16 @@ namespace BrilaLix.hyperDroid.DeployTool
         {
             Logger.Info("InstallVirtualBoxConfig()");
             string strExePath = Directory.GetCurrentDirectory();
-            string androidPath = Path.Combine(strExePath, @"ProgramFiles");;
+            string filesPath = Path.Combine(strExePath, @"ProgramFiles");
             string strDestDir = Path.Combine (sBrilaLixProgramData, @"Manager");
 
-            string strXml2Path = Path.Combine(strDestDir, @"Virtualbox.xml");
-            string strAndroidVbox = Path.Combine(androidPath, "VirtualBox.xml.in");
-            string content1 = null;
+            string strXmlPath = Path.Combine(strDestDir, @"Virtualbox.xml");
+            string strAndroidVbox = Path.Combine(filesPath, "VirtualBox.xml.in");
+            string content = null;
 
             try {
-                using (StreamReader strinput1 = new StreamReader (strAndroidVbox)) {
-                    content1 = strinput1.ReadToEnd ();
+                using (StreamReader strinput = new StreamReader (strAndroidVbox)) {
+                    content = strinput.ReadToEnd ();
                 }
             } catch (Exception exp) {
                 Logger.Error (string.Concat ("Cannot read '", strAndroidVbox, "': ", exp));
@@ -877,13 +877,13 @@ namespace BrilaLix.hyperDroid.DeployTool
             }
             // The replacement ends in a trailing backslash because the template appends relative
             // names directly after the placeholder.
-            content1 = content1.Replace ("@@USER_DEFINED_DIR@@", sBrilaLixProgramData + "\\");
+            content = content.Replace ("@@USER_DEFINED_DIR@@", sBrilaLixProgramData + "\\");
             try {
-                using (StreamWriter strinput1 = new StreamWriter (strXml2Path)) {
-                    strinput1.Write (content1);
+                using (StreamWriter stroutput = new StreamWriter (strXmlPath)) {
+                    stroutput.Write (content);
                 }
             } catch (Exception exp) {
-                Logger.Error (string.Concat ("Cannot write '", strXml2Path, "': ", exp));
+                Logger.Error (string.Concat ("Cannot write '", strXmlPath, "': ", exp));
                 return false;
             }
             return true;            
@@ -897,12 +897,12 @@ namespace BrilaLix.hyperDroid.DeployTool
         {
             Logger.Info("InstallVmConfig()");
             string strExePath = Directory.GetCurrentDirectory();
-            string androidPath = Path.Combine (strExePath, @"ProgramFiles");
+            string filesPath = Path.Combine (strExePath, @"ProgramFiles");
             string strDestDir = Path.Combine (sBrilaLixProgramData,@"Android");
 
             // Create an Android VBox file for VBox
             string strXmlPath = Path.Combine (strDestDir, @"Android.vbox");
-            string strAndroidVbox = Path.Combine(androidPath, "Android.vbox.in");
+            string strAndroidVbox = Path.Combine(filesPath, "Android.vbox.in");
             string content = null;
 
             try {
@@ -920,8 +920,8 @@ namespace BrilaLix.hyperDroid.DeployTool
             content = content.Replace ("@@BST_SHARED_FOLDER@@", Path.Combine (sBrilaLixProgramData, @"UserData\SharedFolder"));
 
             try {
-                using (StreamWriter strinput = new StreamWriter (strXmlPath)) {
-                    strinput.Write (content);
+                using (StreamWriter stroutput = new StreamWriter (strXmlPath)) {
+                    stroutput.Write (content);
                 }
             } catch (Exception exp) {
                 Logger.Info (string.Concat ("Cannot write '", strXmlPath, "': ", exp));
@@ -934,10 +934,10 @@ namespace BrilaLix.hyperDroid.DeployTool
         {
             // A log path passed in the arguments is used as-is. Otherwise a timestamped name is
             // built in TEMP, with "/", ":" and spaces removed so it is a valid file name.
-            string sDeployToolLogPathNew = DeployUtils.ParseArgsForLogFilePath(args);
-            if (sDeployToolLogPathNew != "")
+            string logPathFromArgs = DeployUtils.ParseArgsForLogFilePath(args);
+            if (logPathFromArgs != "")
             {
-                sDeployToolLogPath = sDeployToolLogPathNew;
+                sDeployToolLogPath = logPathFromArgs;
                 sDeployToolLogFileName = System.IO.Path.GetFileName(sDeployToolLogPath);
             }
             else
@@ -1056,7 +1056,7 @@ namespace BrilaLix.hyperDroid.DeployTool
             // skipped for it.
             if (!isRecoverMode && DeployUtils.IsDownGrade(out newVersion))
             {
-                Logger.Info("Cannot downgrade version from {0} to {1}", newVersion, "0.10.41.5771");
+                Logger.Info("Cannot downgrade version from {0} to {1}", newVersion, Strings.BstVersion);
                 Environment.Exit(-16);
             }
 
@@ -1359,8 +1359,8 @@ namespace BrilaLix.hyperDroid.DeployTool
             {
                 Logger.Info("checking for marked for deletion flag in driver service");
 
-                string p1 = @"system\CurrentControlSet\services";
-                string servicePath = Path.Combine(p1, Strings.BstHypervisorDrvName);
+                string servicesKeyPath = @"system\CurrentControlSet\services";
+                string servicePath = Path.Combine(servicesKeyPath, Strings.BstHypervisorDrvName);
                 RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey(servicePath);
                 // A key that is already gone makes serviceKey null, and a missing DeleteFlag fails
                 // the int cast. Both throw and are treated as a clean delete.
@@ -1377,8 +1377,8 @@ namespace BrilaLix.hyperDroid.DeployTool
             {
                 Logger.Info("checking for marked for deletion flag in android service");
 
-                string p1 = @"system\CurrentControlSet\services";
-                string servicePath = Path.Combine(p1, Strings.AndroidServiceName);
+                string servicesKeyPath = @"system\CurrentControlSet\services";
+                string servicePath = Path.Combine(servicesKeyPath, Strings.AndroidServiceName);
                 RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey(servicePath);
                 int valueofflag = (int)serviceKey.GetValue("DeleteFlag");
 
@@ -1457,9 +1457,9 @@ namespace BrilaLix.hyperDroid.DeployTool
                 UninstallServiceInternal(oemRotator);
 
                 // stop updater service, uninstall it
-                string updaterRotator = Strings.BstUpdaterServiceName;
-                StopServiceInternal(updaterRotator);
-                UninstallServiceInternal(updaterRotator);
+                string updaterService = Strings.BstUpdaterServiceName;
+                StopServiceInternal(updaterService);
+                UninstallServiceInternal(updaterService);
 
                 // stop oem android/service service, uninstall it
                 string androidService = Strings.AndroidServiceName;
@@ -1604,8 +1604,8 @@ namespace BrilaLix.hyperDroid.DeployTool
                 {
                     string programFilesDir = (string)key.GetValue("InstallDir");
 
-                    string frontEndPath = Path.Combine(programFilesDir, "HD-Quit.exe");
-                    DeployUtils.ExecuteHDFile(frontEndPath, "");
+                    string quitPath = Path.Combine(programFilesDir, "HD-Quit.exe");
+                    DeployUtils.ExecuteHDFile(quitPath, "");
                 }
             }
             catch (Exception e)
@@ -1889,9 +1889,9 @@ namespace BrilaLix.hyperDroid.DeployTool
         #region SetupDriverFiles
         private static void QuitPreviousInstance(string path)
         {
-            string frontEndPath = Path.Combine(path, "HD-QuitMultiInstance.exe");
+            string quitPath = Path.Combine(path, "HD-QuitMultiInstance.exe");
             System.Diagnostics.Process proc = new System.Diagnostics.Process();
-            proc.StartInfo.FileName = frontEndPath;
+            proc.StartInfo.FileName = quitPath;
             proc.Start();
             proc.WaitForExit();
         }
@@ -1904,23 +1904,23 @@ namespace BrilaLix.hyperDroid.DeployTool
         private static void SetupDriverFiles()
         {
             string strExePath = Directory.GetCurrentDirectory();
-            string androidPath = Path.Combine(strExePath, @"ProgramFiles");
+            string filesPath = Path.Combine(strExePath, @"ProgramFiles");
 
             if (IsOs64Bit())
             {
                 Logger.Info("64 bit system");
-                string supportFilesPath = Path.Combine(androidPath, "amd64");
+                string supportFilesPath = Path.Combine(filesPath, "amd64");
       
-                DeployUtils.CopyRecursive(supportFilesPath, androidPath);
+                DeployUtils.CopyRecursive(supportFilesPath, filesPath);
             }
             else
             {
                 Logger.Info("32 bit system");
-                string supportFilesPath = Path.Combine(androidPath, "x86");
-                DeployUtils.CopyRecursive(supportFilesPath, androidPath);
+                string supportFilesPath = Path.Combine(filesPath, "x86");
+                DeployUtils.CopyRecursive(supportFilesPath, filesPath);
             }
-			Directory.Delete(Path.Combine(androidPath, "x86"), true);
-			Directory.Delete(Path.Combine(androidPath, "amd64"), true);
+			Directory.Delete(Path.Combine(filesPath, "x86"), true);
+			Directory.Delete(Path.Combine(filesPath, "amd64"), true);
         }
         #endregion
 
@@ -1949,7 +1949,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 }
 
                 string strExePath = Directory.GetCurrentDirectory();
-                string androidPath = Path.Combine(strExePath, @"ProgramFiles");
+                string filesPath = Path.Combine(strExePath, @"ProgramFiles");
                 string dataPath = Path.Combine(strExePath, @"ProgramData");
 
                 /*if Lookind For Partner file*/
@@ -1976,8 +1976,8 @@ namespace BrilaLix.hyperDroid.DeployTool
                         return false;
                     }
                 }
-                Logger.Info("the filespath is ---> " + androidPath + "the data path is ---> " + dataPath);
-                if(!Directory.Exists(androidPath) || !Directory.Exists(dataPath))
+                Logger.Info("the filespath is ---> " + filesPath + "the data path is ---> " + dataPath);
+                if(!Directory.Exists(filesPath) || !Directory.Exists(dataPath))
                 {
                     Logger.Error("ProgramFiles or ProgramData folder does not exist in current folder");
                     return false;
@@ -1985,7 +1985,7 @@ namespace BrilaLix.hyperDroid.DeployTool
 
                 if (args.Length == 2 || isInstallOfUpgrade )
                 {
-                    Logger.Info("the filespath is ->" + androidPath + " datafilepath->" + dataPath);
+                    Logger.Info("the filespath is ->" + filesPath + " datafilepath->" + dataPath);
                     // With isInstallOfUpgrade and fewer than two arguments, the indexing throws,
                     // and the outer catch turns that into false.
                     if (!Directory.Exists(args[0]) || !Directory.Exists(args[1]))
@@ -2000,14 +2000,14 @@ namespace BrilaLix.hyperDroid.DeployTool
                     sBrilaLixProgramFiles = Path.GetFullPath(sBrilaLixProgramFiles);
                     sBrilaLixProgramData = Path.GetFullPath(sBrilaLixProgramData);
 
-                    string trimandlowercasepath = androidPath.TrimEnd('\\');
+                    string trimmedFilesPath = filesPath.TrimEnd('\\');
 
                     // The comparison ignores case, so a path that differs only in case is the
                     // staging folder itself and is neither deleted nor moved.
-                    if (String.Compare(trimandlowercasepath, sBrilaLixProgramFiles.TrimEnd('\\'), true) != 0)
+                    if (String.Compare(trimmedFilesPath, sBrilaLixProgramFiles.TrimEnd('\\'), true) != 0)
                     {
                         // If the root is same, just MOVE IT!
-                        if (String.Compare(Directory.GetDirectoryRoot(androidPath), Directory.GetDirectoryRoot(sBrilaLixProgramFiles), true) == 0)
+                        if (String.Compare(Directory.GetDirectoryRoot(filesPath), Directory.GetDirectoryRoot(sBrilaLixProgramFiles), true) == 0)
                         {
                             if(Directory.Exists(sBrilaLixProgramFiles))
                             {
@@ -2027,24 +2027,24 @@ namespace BrilaLix.hyperDroid.DeployTool
                             }
                             try
                             {
-                                Directory.Move(androidPath, sBrilaLixProgramFiles);
+                                Directory.Move(filesPath, sBrilaLixProgramFiles);
                             }
                             catch (UnauthorizedAccessException uae)
                             {
                                 Logger.Error("Unable to move as access is denied, Err: {0}", uae.ToString());
-                                DeployUtils.CopyRecursive(androidPath, sBrilaLixProgramFiles);
+                                DeployUtils.CopyRecursive(filesPath, sBrilaLixProgramFiles);
                             }
                         }
                         // otherwise, copy over!
                         else
                         {
-                            DeployUtils.CopyRecursive (androidPath, sBrilaLixProgramFiles);
+                            DeployUtils.CopyRecursive (filesPath, sBrilaLixProgramFiles);
                         }
                     }
 
-                    string trimandlowercasepath1 = dataPath.TrimEnd('\\');
+                    string trimmedDataPath = dataPath.TrimEnd('\\');
 
-                    if (String.Compare(trimandlowercasepath1, sBrilaLixProgramData.TrimEnd('\\'), true) != 0)
+                    if (String.Compare(trimmedDataPath, sBrilaLixProgramData.TrimEnd('\\'), true) != 0)
                     {
                         // If the root is same, just MOVE IT!
                         if (String.Compare(Directory.GetDirectoryRoot(dataPath), Directory.GetDirectoryRoot(sBrilaLixProgramData), true) == 0)
@@ -2081,7 +2081,7 @@ namespace BrilaLix.hyperDroid.DeployTool
 
                 }
                 else {
-                    sBrilaLixProgramFiles = androidPath;
+                    sBrilaLixProgramFiles = filesPath;
                     sBrilaLixProgramData = dataPath;
                 }
 
@@ -2192,8 +2192,8 @@ namespace BrilaLix.hyperDroid.DeployTool
                 // TrimEnd ensures that GetParent returns the folder above ProgramData and not
                 // ProgramData itself.
                 sEnvironmentParams.Add("@@PARENTDIR@@", Directory.GetParent(sBrilaLixProgramData.TrimEnd('\\')).FullName.Replace("\\","\\\\"));
-                sEnvironmentParams.Add("@@VERSIONSTRING@@", "0.10.41.5771");
-                string versionString = "0.10.41.5771";
+                sEnvironmentParams.Add("@@VERSIONSTRING@@", Strings.BstVersion);
+                string versionString = Strings.BstVersion;
                 string[] versions = versionString.Split(new char[] { '.' });
                 // Each version part is converted to lowercase hex for a dword value. Example: 5771
                 // becomes "168b".
@@ -2239,10 +2239,10 @@ namespace BrilaLix.hyperDroid.DeployTool
                 sEnvironmentParams.Add("@@COUNTRY@@", country);
                 sEnvironmentParams.Add("@@GUID@@", sUserGuid.ToString());
                 sEnvironmentParams.Add("@@LANG@@", System.Globalization.CultureInfo.CurrentCulture.Name);
-                sEnvironmentParams.Add("@@WINDOWWIDTH@@", string.Format("{0:X}", Convert.ToInt32(sWindowWidth)).ToLower());
-                sEnvironmentParams.Add("@@WINDOWHEIGHT@@", string.Format("{0:X}", Convert.ToInt32(sWindowHeight)).ToLower());
-                sEnvironmentParams.Add("@@GUESTWIDTH@@", string.Format("{0:X}", Convert.ToInt32(sGuestWidth)).ToLower());
-                sEnvironmentParams.Add("@@GUESTHEIGHT@@", string.Format("{0:X}", Convert.ToInt32(sGuestHeight)).ToLower());
+                sEnvironmentParams.Add("@@WINDOWWIDTH@@", string.Format("{0:X}", sWindowWidth).ToLower());
+                sEnvironmentParams.Add("@@WINDOWHEIGHT@@", string.Format("{0:X}", sWindowHeight).ToLower());
+                sEnvironmentParams.Add("@@GUESTWIDTH@@", string.Format("{0:X}", sGuestWidth).ToLower());
+                sEnvironmentParams.Add("@@GUESTHEIGHT@@", string.Format("{0:X}", sGuestHeight).ToLower());
                 sEnvironmentParams.Add(@"@@USERPICTURESFOLDER@@", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures).Replace("\\", "\\\\"));
                 sEnvironmentParams.Add(@"@@USERDOCUMENTSFOLDER@@", Environment.GetFolderPath(Environment.SpecialFolder.Personal).Replace("\\", "\\\\"));
                 sEnvironmentParams.Add(@"@@PUBLICPICTURESFOLDER@@", GetFolderPath(CSIDL_COMMON_PICTURES).Replace("\\", "\\\\"));
@@ -2296,7 +2296,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 return false;
             }
 
-            string reg_file = mGenericRegFileContent;
+            string reg_file = sGenericRegFileContent;
             // A partial build adds a fifth block device, sde1, that points at Update.fs.
             if (CheckIfBuildIsPartialUpgrade(sBrilaLixProgramData))
             {
@@ -2437,7 +2437,7 @@ namespace BrilaLix.hyperDroid.DeployTool
             }
         }
         #endregion
-        #region UninstalLServiceInternal
+        #region UninstallServiceInternal
         /// <summary>
         /// The exit code of sc delete is ignored. A service with open handles may only be marked
         /// for deletion, which StopAndDeleteServices checks through DeleteFlag.
