@@ -65,10 +65,10 @@ namespace BrilaLix.hyperDroid.DeployTool
         {
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 BrilaLix.hyperDroid.Common.Strings.RegBasePath);
-            var installerFileNameLegacy = "HD-DeployTool_Uninstaller.exe";
+            var uninstallerFileNameLegacy = "HD-DeployTool_Uninstaller.exe";
 
             string instDir = (string)key.GetValue("InstallDir");
-            var uninstallerFilePathLegacy = System.IO.Path.Combine(instDir, installerFileNameLegacy);
+            var uninstallerFilePathLegacy = System.IO.Path.Combine(instDir, uninstallerFileNameLegacy);
 
             Logger.Info("the reg path of unistaller is " + uninstallerFilePathLegacy);
             if (System.IO.File.Exists(uninstallerFilePathLegacy))
@@ -91,58 +91,58 @@ namespace BrilaLix.hyperDroid.DeployTool
             Logger.Info("Set path to {0}", exePath);
             System.IO.Directory.SetCurrentDirectory(exePath);
 
-            string breFolderPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "ProgramFiles");
-            var uninstallerFilePath = System.IO.Path.Combine(breFolderPath, "HD-DeployTool_Uninstaller.exe");
-            var resultCode2 = ExecuteHDFile(uninstallerFilePath, "-u -logfile:\"" + logFilePath + "\"");
+            string programFilesPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "ProgramFiles");
+            var uninstallerFilePath = System.IO.Path.Combine(programFilesPath, "HD-DeployTool_Uninstaller.exe");
+            var resultCode = ExecuteHDFile(uninstallerFilePath, "-u -logfile:\"" + logFilePath + "\"");
 
-            return resultCode2;
+            return resultCode;
         }
 
         internal static int CopyAndRunUninstallerFilesFromTempFolder(string oldFolderPath, string logFilePath)
         {
             try
             {
-                var installerFileName = "HD-DeployTool_Uninstaller.exe";
+                var uninstallerFileName = "HD-DeployTool_Uninstaller.exe";
                 var tempPath = System.Environment.GetEnvironmentVariable("TEMP");
-                var sourcePath = String.Empty;
-                var targetPath = System.IO.Path.Combine(oldFolderPath, "tag.txt");
-                Logger.Info("Copying File From " + targetPath + " to " + sourcePath);
-                if (System.IO.File.Exists(targetPath))
+                var targetPath = String.Empty;
+                var sourcePath = System.IO.Path.Combine(oldFolderPath, "tag.txt");
+                Logger.Info("Copying File From " + sourcePath + " to " + targetPath);
+                if (System.IO.File.Exists(sourcePath))
                 {
-                    var folderName = System.IO.File.ReadAllText(targetPath);
+                    var folderName = System.IO.File.ReadAllText(sourcePath);
                     tempPath = System.IO.Path.Combine(tempPath, folderName);
                     System.IO.Directory.CreateDirectory(tempPath);
-                    sourcePath = System.IO.Path.Combine(tempPath, "tag.txt");
-                    Logger.Info("Copying File From " + targetPath + " to " + sourcePath);
-                    System.IO.File.Copy(targetPath, sourcePath, true);
+                    targetPath = System.IO.Path.Combine(tempPath, "tag.txt");
+                    Logger.Info("Copying File From " + sourcePath + " to " + targetPath);
+                    System.IO.File.Copy(sourcePath, targetPath, true);
                 }
 
-                sourcePath = System.IO.Path.Combine(tempPath, "HD-Logger-Native.dll");
-                targetPath = System.IO.Path.Combine(oldFolderPath, "HD-Logger-Native.dll");
-                Logger.Info("Copying File From " + targetPath + " to " + sourcePath);
-                if (System.IO.File.Exists(targetPath))
+                targetPath = System.IO.Path.Combine(tempPath, "HD-Logger-Native.dll");
+                sourcePath = System.IO.Path.Combine(oldFolderPath, "HD-Logger-Native.dll");
+                Logger.Info("Copying File From " + sourcePath + " to " + targetPath);
+                if (System.IO.File.Exists(sourcePath))
                 {
-                    System.IO.File.Copy(targetPath, sourcePath, true);
+                    System.IO.File.Copy(sourcePath, targetPath, true);
                 }
-                sourcePath = System.IO.Path.Combine(tempPath, "HD-LibraryHandler.dll");
-                targetPath = System.IO.Path.Combine(oldFolderPath, "HD-LibraryHandler.dll");
-                Logger.Info("Copying File From " + targetPath + " to " + sourcePath);
-                if (System.IO.File.Exists(targetPath))
+                targetPath = System.IO.Path.Combine(tempPath, "HD-LibraryHandler.dll");
+                sourcePath = System.IO.Path.Combine(oldFolderPath, "HD-LibraryHandler.dll");
+                Logger.Info("Copying File From " + sourcePath + " to " + targetPath);
+                if (System.IO.File.Exists(sourcePath))
                 {
-                    System.IO.File.Copy(targetPath, sourcePath, true);
+                    System.IO.File.Copy(sourcePath, targetPath, true);
                 }
-                sourcePath = System.IO.Path.Combine(tempPath, "HD-DeployTool_Uninstaller.exe.config");
-                targetPath = System.IO.Path.Combine(oldFolderPath,
+                targetPath = System.IO.Path.Combine(tempPath, "HD-DeployTool_Uninstaller.exe.config");
+                sourcePath = System.IO.Path.Combine(oldFolderPath,
                     "HD-DeployTool_Uninstaller.exe.config");
-                Logger.Info("Copying File From " + targetPath + " to " + sourcePath);
-                if (System.IO.File.Exists(targetPath))
+                Logger.Info("Copying File From " + sourcePath + " to " + targetPath);
+                if (System.IO.File.Exists(sourcePath))
                 {
-                    System.IO.File.Copy(targetPath, sourcePath, true);
+                    System.IO.File.Copy(sourcePath, targetPath, true);
                 }
-                sourcePath = System.IO.Path.Combine(tempPath, installerFileName);
-                targetPath = System.IO.Path.Combine(oldFolderPath, installerFileName);
-                System.IO.File.Copy(targetPath, sourcePath, true);
-                var result = ExecuteHDFile(sourcePath, "-u -logfile:\"" + logFilePath + "\"");
+                targetPath = System.IO.Path.Combine(tempPath, uninstallerFileName);
+                sourcePath = System.IO.Path.Combine(oldFolderPath, uninstallerFileName);
+                System.IO.File.Copy(sourcePath, targetPath, true);
+                var result = ExecuteHDFile(targetPath, "-u -logfile:\"" + logFilePath + "\"");
                 Logger.Info("Previous Uninstallation result Code " + result.ToString());
                 return result;
             }
@@ -158,7 +158,7 @@ namespace BrilaLix.hyperDroid.DeployTool
             Logger.Info("Sending install stats to " + Utils.GetInstallStatsUrl());
             try
             {
-                Client.Post(Utils.GetInstallStatsUrl(), data, (Dictionary<string, string>)null, false, 10000);
+                Client.Post(Utils.GetInstallStatsUrl(), data, null, false, 10000);
                 Logger.Info("install stats sent");
             }
             catch (Exception ex)
@@ -337,18 +337,18 @@ namespace BrilaLix.hyperDroid.DeployTool
         //there is this case where handleprocess (call to NtQueryObject()) gets stuck
         //hence to add some logs for more info about that this will give processes that have handle to
         // given directory or file
-        public static void LogProcessesWithHandle(string args)
+        public static void LogProcessesWithHandle(string path)
         {
             var process = new Process();
             process.StartInfo.FileName = "HD-Handle.exe";
             var eulaOption = "-accepteula";
-            process.StartInfo.Arguments = string.Format("{0} \"{1}\"", eulaOption, args);
+            process.StartInfo.Arguments = string.Format("{0} \"{1}\"", eulaOption, path);
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            Logger.Info("the handle exe output for {0} is {1}", args, output);
+            Logger.Info("the handle exe output for {0} is {1}", path, output);
         }
 
         public static bool RestoreAndroidUserData(string vmDir, string newVmDir)
@@ -665,7 +665,7 @@ namespace BrilaLix.hyperDroid.DeployTool
         public static string GetFolderPath(int CSIDL)
         {
             StringBuilder strPath = new StringBuilder(260);
-            SHGetFolderPath(IntPtr.Zero, CSIDL, IntPtr.Zero, (uint)0, strPath);
+            SHGetFolderPath(IntPtr.Zero, CSIDL, IntPtr.Zero, 0, strPath);
             return strPath.ToString();
         }
 
@@ -784,14 +784,14 @@ namespace BrilaLix.hyperDroid.DeployTool
 
         public static void CreateStartMenuShortcut(string desktopShortcut)
         {
-            string shortCreator = GetFolderPath(CSIDL_COMMON_STARTMENU);
-            string shortcutName = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
+            string startMenuDir = GetFolderPath(CSIDL_COMMON_STARTMENU);
+            string desktopDir = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
 
-            string targetFile = System.IO.Path.Combine(shortcutName,
+            string targetFile = System.IO.Path.Combine(desktopDir,
                 desktopShortcut);
             if (System.IO.File.Exists(targetFile))
             {
-                string shortcutPath = System.IO.Path.Combine(shortCreator,
+                string shortcutPath = System.IO.Path.Combine(startMenuDir,
                     desktopShortcut);
                 try
                 {
@@ -809,11 +809,11 @@ namespace BrilaLix.hyperDroid.DeployTool
             string desktopShortcut)
         {
 
-            string shortcutName = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
+            string desktopDir = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
             var iconPath = brilaLixProgramFiles + "\\ProductLogo.ico";
             var target = System.IO.Path.Combine(brilaLixProgramFiles, "HD-StartLauncher.exe");
 
-            var result = CreateShortcut(target, System.IO.Path.Combine(shortcutName,
+            var result = CreateShortcut(target, System.IO.Path.Combine(desktopDir,
                 desktopShortcut), "", iconPath, "", 0);
 
             if (result != 0)
@@ -840,7 +840,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                 {
                     Logger.Info("Deleting Library");
 
-                    string shortCreator = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
+                    string desktopDir = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
                     var libraryName = BrilaLix.hyperDroid.Common.Strings.LibraryName;
                     var deleteResult = DeleteLibrary(libraryName);
 
@@ -853,20 +853,20 @@ namespace BrilaLix.hyperDroid.DeployTool
                         Logger.Info("DeleteLibrary Fail. result: " + deleteResult);
                     }
                     string libraryShortcutName = libraryName + ".lnk";
-                    string libraryShortcutPath = System.IO.Path.Combine(shortCreator, libraryShortcutName);
+                    string libraryShortcutPath = System.IO.Path.Combine(desktopDir, libraryShortcutName);
                     if (System.IO.File.Exists(libraryShortcutPath))
                     {
                         System.IO.File.Delete(libraryShortcutPath);
                     }
                     var appDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-                    string newpatstring = System.IO.Path.Combine(appDataPath,
+                    string libraryFilePath = System.IO.Path.Combine(appDataPath,
                         "Microsoft\\Windows\\Libraries");
                     var libFolderName = libraryName + ".library-ms";
-                    newpatstring = System.IO.Path.Combine(newpatstring, libFolderName);
-                    if (System.IO.File.Exists(newpatstring))
+                    libraryFilePath = System.IO.Path.Combine(libraryFilePath, libFolderName);
+                    if (System.IO.File.Exists(libraryFilePath))
                     {
-                        Logger.Info("Deleting {0}", newpatstring);
-                        System.IO.File.Delete(newpatstring);
+                        Logger.Info("Deleting {0}", libraryFilePath);
+                        System.IO.File.Delete(libraryFilePath);
                     }
                 }
             }
@@ -879,8 +879,8 @@ namespace BrilaLix.hyperDroid.DeployTool
         public static void DeleteStartLauncherShortcut(string desktopShortcut)
         {
             Logger.Info("Trying to delete the desktop shortcut icon");
-            var shortcutName = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
-            var shortcutPath = System.IO.Path.Combine(shortcutName,
+            var desktopDir = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
+            var shortcutPath = System.IO.Path.Combine(desktopDir,
                 desktopShortcut);
 
             Logger.Info("The desktop shortcut name is {0}", shortcutPath);
@@ -902,8 +902,8 @@ namespace BrilaLix.hyperDroid.DeployTool
         public static void DeleteStartMenuShortcut(string desktopShortcut)
         {
             Logger.Info("trying to delete the start menu shortcut item");
-            string shortCreator = GetFolderPath(CSIDL_COMMON_STARTMENU);
-            string startMenuName = System.IO.Path.Combine(shortCreator,
+            string startMenuDir = GetFolderPath(CSIDL_COMMON_STARTMENU);
+            string startMenuName = System.IO.Path.Combine(startMenuDir,
                 desktopShortcut);
 
             Logger.Info("The startmenu shortcut name is {0}", startMenuName);
@@ -933,7 +933,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                     string libraryDirPath = System.IO.Path.Combine(bstProgramDataDir, "UserData\\Library");
                     string myAppsDirPath = System.IO.Path.Combine(libraryDirPath, BrilaLix.hyperDroid.Common.Strings.MyAppsDir);
                     string folderIconPath = System.IO.Path.Combine(brilaLixProgramFilesDir, "folder.ico");
-                    string shortCreator = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
+                    string desktopDir = GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
 
                     if (!BrilaLix.hyperDroid.Common.Features.IsFeatureEnabled(8192UL))
                     {
@@ -978,7 +978,7 @@ namespace BrilaLix.hyperDroid.DeployTool
                     allUserLibPath = System.IO.Path.Combine(allUserLibPath, libFolderPath);
                     if (BrilaLix.hyperDroid.Common.Features.IsFeatureEnabled(33554432UL))
                     {
-                        result = CreateShortcut(allUserLibPath, System.IO.Path.Combine(shortCreator,
+                        result = CreateShortcut(allUserLibPath, System.IO.Path.Combine(desktopDir,
                             libShortcutPath), "", folderIconPath, "", 0);
                     }
                     else
