@@ -91,7 +91,7 @@ namespace BrilaLix.hyperDroid.Tool
 		}
 
 		// Backward compatibility for users of the old registry structure
-		private static void ReNameVariablesForOldReg()
+		private static void RenameVariablesForOldReg()
 		{
 			Logger.Info("Inside Rename function");
 			sDriverName = "BstHdDrv";
@@ -192,17 +192,17 @@ namespace BrilaLix.hyperDroid.Tool
 				var userTempFolder = Environment.GetEnvironmentVariable("TEMP");
 				// The slashes, colons and spaces produced by DateTime.ToString are replaced so the
 				// timestamp can be used as a file name. The format depends on the current culture.
-				var timestamp = string.Format("DeployTool-{0}.log", DateTime.Now.ToString().Replace("/", "-").Replace(":", "-").Replace(" ", ""));
-				tempLogPath = Path.Combine(userTempFolder, timestamp);
+				var logFileName = string.Format("DeployTool-{0}.log", DateTime.Now.ToString().Replace("/", "-").Replace(":", "-").Replace(" ", ""));
+				tempLogPath = Path.Combine(userTempFolder, logFileName);
 			}
 			Logger.InitLogAtPath(tempLogPath, "Uninstaller");
 			InitExceptionHandlers();
 
-			var tagFilePath = AppDomain.CurrentDomain.BaseDirectory;
-			Logger.Info("the tag File  directory is " + tagFilePath);
-			var tagFilePath1 = Path.Combine(tagFilePath, "tag.txt");
+			var tagFileDir = AppDomain.CurrentDomain.BaseDirectory;
+			Logger.Info("the tag File  directory is " + tagFileDir);
+			var tagFilePath = Path.Combine(tagFileDir, "tag.txt");
 			// Without tag.txt next to the executable the uninstaller does nothing and returns -1.
-			if (!(File.Exists(tagFilePath1)))
+			if (!(File.Exists(tagFilePath)))
 			{
 				Logger.Info("the tag file not present beside the uninstaller, returning from the installation process");
 				return -1;
@@ -231,11 +231,11 @@ namespace BrilaLix.hyperDroid.Tool
 			}
 
 			// The old registry layout is detected before the GUID is read, so GetUserGuid reads
-			// the legacy key set by ReNameVariablesForOldReg when that layout is in use.
+			// the legacy key set by RenameVariablesForOldReg when that layout is in use.
 			if (IsUpgradeFromOldRegStructure())
 			{
 				Logger.Info("Calling Renaming Function for Old Reg");
-				ReNameVariablesForOldReg();
+				RenameVariablesForOldReg();
 			}
 
 			// Update Reg with GUID
@@ -624,17 +624,17 @@ namespace BrilaLix.hyperDroid.Tool
 						try
 						{
 							Directory.Delete(dstDirData, true);
-						} catch (Exception exceptiniSparseData)
+						} catch (Exception ex)
 						{
-							Logger.Error("Cannot delete dir. Err : " + exceptiniSparseData.Message);
+							Logger.Error("Cannot delete dir. Err : " + ex.Message);
 						}
 
 						try
 						{
 							Directory.Delete(dstDirSdCard, true);
-						} catch (Exception exceptiniSparseData)
+						} catch (Exception ex)
 						{
-							Logger.Error("Cannot delete dir. Err : " + exceptiniSparseData.Message);
+							Logger.Error("Cannot delete dir. Err : " + ex.Message);
 						}
 					} else
 					{
@@ -780,7 +780,7 @@ namespace BrilaLix.hyperDroid.Tool
 
 			var userTempFolder = Environment.GetEnvironmentVariable("TEMP");
 			var srcDirInputMapper = Path.Combine(baseDir, @"UserData\InputMapper");
-			var srcDirGGPData = Path.Combine(baseDir, @"UserData\Gadget");
+			var srcDirGadgetData = Path.Combine(baseDir, @"UserData\Gadget");
 			var srcDirLibraryData = Path.Combine(baseDir, @"UserData\Library");
 			var srcDirAppsyncData = Path.Combine(baseDir, @"UserData\AppSync");
 			var srcDirSharedFolder = Path.Combine(baseDir, @"UserData\SharedFolder");
@@ -791,13 +791,13 @@ namespace BrilaLix.hyperDroid.Tool
 			var dstDirSharedFolder = Path.Combine(userTempFolder, "BST_SharedFolder_backup");
 
 			// Without the Gadget folder none of the other UserData folders are backed up either.
-			if (!Directory.Exists(srcDirGGPData))
+			if (!Directory.Exists(srcDirGadgetData))
 			{
-				Logger.Info("Directory does not exist " + srcDirGGPData);
+				Logger.Info("Directory does not exist " + srcDirGadgetData);
 				return;
 			}
 
-			var gadgetFiles = Directory.GetFiles(srcDirGGPData);
+			var gadgetFiles = Directory.GetFiles(srcDirGadgetData);
 			foreach (String file in gadgetFiles)
 			{
 				var srcFile = file;
