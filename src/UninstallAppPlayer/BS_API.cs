@@ -98,7 +98,7 @@ namespace UninstallAppPlayer
         /// Uninstalls only when a Version value exists. A directory or version mismatch is only
         /// printed and does not stop the uninstall.
         /// </summary>
-        public Process UninstallAppPlayer(Mode isSilent)
+        public Process UninstallAppPlayer(Mode mode)
         {
             //判断是否已经安装
             if (regInfo.Version == string.Empty)
@@ -134,7 +134,7 @@ namespace UninstallAppPlayer
             string deployPath = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
                 this.deployToolBasePath + "\\ProgramFiles" + "\\HD-DeployTool_Uninstaller.exe");
             Process p;
-            if (isSilent == Mode.SILENT)   //静默卸载
+            if (mode == Mode.SILENT)   //静默卸载
             {
                 p = this.RunCmd(deployPath, "-s");
             }
@@ -144,8 +144,7 @@ namespace UninstallAppPlayer
             }
 
             //卸载完成后，校验是否卸载成功
-            string b = p.ExitCode.ToString();
-            if (b.Equals("0"))
+            if (p.ExitCode == 0)
             {
                 System.Console.WriteLine("AppPlayer 卸载成功!");
             }

@@ -41,8 +41,7 @@ namespace UninstallAppPlayer
         /// </summary>
         private static void KillRunningApp()
         {
-            IntPtr wndHandle = IntPtr.Zero;
-            wndHandle = Win32API.FindWindow(null, "JaldaLioMainForm");
+            IntPtr wndHandle = Win32API.FindWindow(null, "JaldaLioMainForm");
             if (wndHandle == IntPtr.Zero) return;
             Console.WriteLine("===UnInstall: Kill JaldaLio Process ===");
             Win32API.PostMessage(wndHandle, WM_CLOSE, 0u, 0u);
@@ -51,7 +50,7 @@ namespace UninstallAppPlayer
         /// <summary>
         /// Kills every process whose name contains "HD-", in any case.
         /// </summary>
-        private static void Kill_BS_Progresses()
+        private static void Kill_BS_Processes()
         {
             Console.WriteLine("===UnInstall: Start Kill ALL BlueStatck Processes ===");
 
