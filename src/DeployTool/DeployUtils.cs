@@ -1192,19 +1192,19 @@ namespace BrilaLix.hyperDroid.DeployTool
         {
             Logger.Info("Merging " + originalJsonFile + " with " + backupJsonFile);
             System.IO.StreamReader streamReader = new System.IO.StreamReader(originalJsonFile);
-            string outputjson = streamReader.ReadToEnd();
+            string jsonText = streamReader.ReadToEnd();
             streamReader.Close();
             CodeTitans.JSon.JSonReader reader = new CodeTitans.JSon.JSonReader();
-            App[] json = getJson(reader.ReadAsJSonObject(outputjson));
+            App[] originalApps = getJson(reader.ReadAsJSonObject(jsonText));
 
             streamReader = new System.IO.StreamReader(backupJsonFile);
-            outputjson = streamReader.ReadToEnd();
+            jsonText = streamReader.ReadToEnd();
             streamReader.Close();
             reader = new CodeTitans.JSon.JSonReader();
-            App[] json2 = new App[0];
+            App[] backupApps = new App[0];
             try
             {
-                json2 = getJson(reader.ReadAsJSonObject(outputjson));
+                backupApps = getJson(reader.ReadAsJSonObject(jsonText));
             }
             catch (Exception ex)
             {
@@ -1215,39 +1215,39 @@ namespace BrilaLix.hyperDroid.DeployTool
              * Calculate size of total non-system apps in backup
              */
             var NumOfAppsInBackup = 0;
-            for (var count = 0; count < json2.Length; count++)
+            for (var count = 0; count < backupApps.Length; count++)
             {
-                if (json2[count].system == "0") //skip system apps
+                if (backupApps[count].system == "0") //skip system apps
                 {
                     NumOfAppsInBackup++;
                 }
             }
 
-            var sizeOfMergedJson = json.Length + NumOfAppsInBackup;
+            var sizeOfMergedJson = originalApps.Length + NumOfAppsInBackup;
 
             /*
              * Merge apps
              */
             var apps = new App[sizeOfMergedJson];
             int size = 0;
-            for (; size < json.Length; ++size)
+            for (; size < originalApps.Length; ++size)
             {
-                apps[size] = json[size];
+                apps[size] = originalApps[size];
             }
-            for (int count = 0; count < json2.Length; count++)
+            for (int count = 0; count < backupApps.Length; count++)
             {
                 var found = false;
-                for (int x = 0; x < json.Length; ++x)
+                for (int x = 0; x < originalApps.Length; ++x)
                 {
-                    if (json[x].package.Equals(json2[count].package))
+                    if (originalApps[x].package.Equals(backupApps[count].package))
                     {
                         found = true;
                         break;
                     }
                 }
-                if (!found && json2[count].system == "0")
+                if (!found && backupApps[count].system == "0")
                 {
-                    apps[size++] = json2[count];
+                    apps[size++] = backupApps[count];
                 }
             }
             var writer = new CodeTitans.JSon.JSonWriter();
